@@ -823,7 +823,7 @@ namespace plugins
 			dest.Prestador.InscricaoMunicipal	= orig.ConsultarNfseFaixaEnvio.Prestador.InscricaoMunicipal;
 			dest.Faixa 					= new nfse_sollemex.ConsultarNfseFaixaEnvioFaixa();
 			dest.Faixa.NumeroNfseInicial		= orig.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial;
-			dest.Faixa.NumeroNfseFinal			= orig.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial; 
+			dest.Faixa.NumeroNfseFinal			= orig.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal; 
 			dest.Pagina					= orig.ConsultarNfseFaixaEnvio.Pagina;
 			return dest;
 		}
