@@ -110,6 +110,9 @@ namespace tests
 			string resposta = EnviaLote("lote.xml");
 			Assert.Equal("1", Valor(resposta, "NumeroLote"));
 			Assert.Equal("1", Valor(resposta, "Protocolo"));
+
+			// sem certificado o envio por https segue até a rede (aqui, uma porta fechada)
+			Assert.Throws<WebException>(() => plugin.BeltaroEnviarLoteRps(Le<BeltaroEnviarLoteRpsEnvio>("lote.xml"), "https://localhost:1/", null, ref resposta));
 		}
 
 		[Fact]

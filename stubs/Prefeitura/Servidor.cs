@@ -104,7 +104,7 @@ namespace Prefeitura
 
 		private static string Mensagem(string codigo, string mensagem, string correcao)
 		{
-			return "<ListaMensagemRetorno><MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + mensagem + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno></ListaMensagemRetorno>";
+			return "<ListaMensagemRetorno><MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + mensagem + "</Mensagem>" + (correcao == "" ? "" : "<Correcao>" + correcao + "</Correcao>") + "</MensagemRetorno></ListaMensagemRetorno>";
 		}
 
 		private static string CompNfse(Nfse nfse)
@@ -170,7 +170,7 @@ namespace Prefeitura
 						if (nfse.Prestador != CpfCnpj(raiz) || Compara(nfse, Texto(raiz, "Numero")) != 0)
 							continue;
 						if (nfse.Cancelada)
-							return Resposta("CancelarNfseResposta", Mensagem("E79", "Essa NFS-e já está cancelada.", "Confira o número da NFS-e."));
+							return Resposta("CancelarNfseResposta", Mensagem("E79", "Essa NFS-e já está cancelada.", ""));
 						nfse.Cancelada = true;
 						return Resposta("CancelarNfseResposta", "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao>" + raiz["Pedido"].OuterXml
 							+ "<DataHora>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>");

@@ -570,7 +570,7 @@ namespace plugins
 							+"</Codigo><Mensagem>"
 							+err.ChildNodes.Item(1).InnerText
 							+"</Mensagem><Correcao>"
-							+err.ChildNodes.Item(2).InnerText
+							+(err.ChildNodes.Item(2) != null ? err.ChildNodes.Item(2).InnerText : "")
 							+"</Correcao></MensagemRetorno>";
 					}
 					resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>"
@@ -1244,7 +1244,8 @@ namespace plugins
 			if(url.StartsWith("https"))
 			{
 				ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidaCertificado);
-				request1.ClientCertificates.Add(certificado);
+				if ( certificado != null )
+					request1.ClientCertificates.Add(certificado);
 			}
 			request1.Method = "POST";
 			request1.ContentType = "text/xml; charset=utf-8";
