@@ -71,7 +71,7 @@ namespace plugins
 			{
 				Log.WriteLine("plugin_sollemex2 BeltaroEnviarLoteRps "+VERSAO);
 
-				nfse_sollemex.EnviarLoteRpsEnvio orig = (nfse_sollemex.EnviarLoteRpsEnvio)ConverteEnviarLoteRpsEnvio(envio);
+				nfse_sollemex.EnviarLoteRpsEnvio orig = ConverteEnviarLoteRpsEnvio(envio);
 
 				// transforma a classe de envio em xml
 				Stream myStream = new MemoryStream(512000);
@@ -167,7 +167,7 @@ namespace plugins
 		{
 			Log.WriteLine("plugin_sollemex2 BeltaroEnviarLoteRpsSincrono "+VERSAO);
 
-			nfse_sollemex.EnviarLoteRpsEnvio orig = (nfse_sollemex.EnviarLoteRpsEnvio)ConverteEnviarLoteRpsEnvio(envio);
+			nfse_sollemex.EnviarLoteRpsEnvio orig = ConverteEnviarLoteRpsEnvio(envio);
 
 			// transforma a classe de envio em xml
 
@@ -602,7 +602,7 @@ namespace plugins
 			dest.LoteRps.versao				= "2.01";
 			dest.LoteRps.NumeroLote			= orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
 			dest.LoteRps.CpfCnpj			= new nfse_sollemex.tcCpfCnpj();
-			dest.LoteRps.CpfCnpj.ItemElementName = (nfse_sollemex.ItemChoiceType)(orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+			dest.LoteRps.CpfCnpj.ItemElementName = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
 			dest.LoteRps.CpfCnpj.Item		= orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
 			dest.LoteRps.InscricaoMunicipal	= orig.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
 			dest.LoteRps.QuantidadeRps		= orig.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps;
@@ -703,7 +703,7 @@ namespace plugins
 
 				dest3.Prestador	= new nfse_sollemex.tcIdentificacaoPrestador();
 				dest3.Prestador.CpfCnpj	= new nfse_sollemex.tcCpfCnpj();
-				dest3.Prestador.CpfCnpj.ItemElementName = (nfse_sollemex.ItemChoiceType)(orig3.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+				dest3.Prestador.CpfCnpj.ItemElementName = orig3.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
 				dest3.Prestador.CpfCnpj.Item				= orig3.Prestador.CpfCnpj.Item;
 				dest3.Prestador.InscricaoMunicipal			= orig3.Prestador.InscricaoMunicipal;
 
@@ -720,7 +720,7 @@ namespace plugins
 					if ( orig_tomador.IdentificacaoTomador.CpfCnpj != null )
 					{
 						dest_tomador.IdentificacaoTomador.CpfCnpj = new nfse_sollemex.tcCpfCnpj();
-						dest_tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_sollemex.ItemChoiceType)(orig_tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+						dest_tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = orig_tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
 						dest_tomador.IdentificacaoTomador.CpfCnpj.Item		= orig_tomador.IdentificacaoTomador.CpfCnpj.Item;
 					}
 
@@ -788,7 +788,7 @@ namespace plugins
 
 			dest.Prestador 				= new nfse_sollemex.tcIdentificacaoPrestador();
 			dest.Prestador.CpfCnpj		= new nfse_sollemex.tcCpfCnpj();
-			dest.Prestador.CpfCnpj.ItemElementName 	= (nfse_sollemex.ItemChoiceType)(orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+			dest.Prestador.CpfCnpj.ItemElementName 	= orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
 			dest.Prestador.CpfCnpj.Item	= orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
 			dest.Prestador.InscricaoMunicipal	= orig.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal;
 			dest.Protocolo				= orig.ConsultarLoteRpsEnvio.Protocolo;
@@ -801,7 +801,7 @@ namespace plugins
 
 			dest.Prestador 				= new nfse_sollemex.tcIdentificacaoPrestador();
 			dest.Prestador.CpfCnpj		= new nfse_sollemex.tcCpfCnpj();
-			dest.Prestador.CpfCnpj.ItemElementName 	= (nfse_sollemex.ItemChoiceType)(orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+			dest.Prestador.CpfCnpj.ItemElementName 	= orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
 			dest.Prestador.CpfCnpj.Item	= orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
 			dest.Prestador.InscricaoMunicipal	= orig.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal;
 
@@ -818,7 +818,7 @@ namespace plugins
 			nfse_sollemex.ConsultarNfseFaixaEnvio dest = new nfse_sollemex.ConsultarNfseFaixaEnvio();
 			dest.Prestador 				= new nfse_sollemex.tcIdentificacaoPrestador();
 			dest.Prestador.CpfCnpj		= new nfse_sollemex.tcCpfCnpj();
-			dest.Prestador.CpfCnpj.ItemElementName 	= (nfse_sollemex.ItemChoiceType)(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+			dest.Prestador.CpfCnpj.ItemElementName 	= orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
 			dest.Prestador.CpfCnpj.Item	= orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
 			dest.Prestador.InscricaoMunicipal	= orig.ConsultarNfseFaixaEnvio.Prestador.InscricaoMunicipal;
 			dest.Faixa 					= new nfse_sollemex.ConsultarNfseFaixaEnvioFaixa();
@@ -838,7 +838,7 @@ namespace plugins
 
 			dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse 				= new nfse_sollemex.tcIdentificacaoNfse();
 			dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj 		= new nfse_sollemex.tcCpfCnpj();
-			dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName  = (nfse_sollemex.ItemChoiceType)(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+			dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName  = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
 			dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item				= orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
 			dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal			= orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
 			dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero						= orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
@@ -1052,7 +1052,7 @@ namespace plugins
 				dest_idps.Tomador			= new nfsetipos.tcDadosTomador();
 				dest_idps.Tomador.IdentificacaoTomador	=  new nfsetipos.tcIdentificacaoTomador();
 				dest_idps.Tomador.IdentificacaoTomador.CpfCnpj	= new nfsetipos.tcCpfCnpj();
-				dest_idps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = orig_idps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == (nfse_sollemex.ItemChoiceType)0 ? (nfsetipos.ItemChoiceType)0 : (nfsetipos.ItemChoiceType)1;
+				dest_idps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = orig_idps.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_sollemex.ItemChoiceType.Cnpj ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
 				dest_idps.Tomador.IdentificacaoTomador.CpfCnpj.Item		= orig_idps.Tomador.IdentificacaoTomador.CpfCnpj.Item;
 				dest_idps.Tomador.IdentificacaoTomador.InscricaoMunicipal	= orig_idps.Tomador.IdentificacaoTomador.InscricaoMunicipal;
 				dest_idps.Tomador.RazaoSocial				            = orig_idps.Tomador.RazaoSocial;
