@@ -61,9 +61,9 @@ namespace plugins
 		/// </summary>
 		public void BeltaroEnviarLoteRps( BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta )
 		{
-			string tratamentoEnviarLOte = FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "envioSincrono").Trim();
+			string tratamentoEnviarLote = FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "envioSincrono").Trim();
 
-			if (tratamentoEnviarLOte == "sim")
+			if (tratamentoEnviarLote == "sim")
 			{
 				BeltaroEnviarLoteRpsSincrono(envio,url,certificado,1,1,ref resposta);
 			}
@@ -612,15 +612,15 @@ namespace plugins
 			{
 				dest.LoteRps.ListaRps[i] = new nfse_sollemex.tcDeclaracaoPrestacaoServico();
 				dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico = new nfse_sollemex.tcInfDeclaracaoPrestacaoServico();
-				nfse_sollemex.tcInfDeclaracaoPrestacaoServico   dest3 = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-				nfsetipos.tcInfDeclaracaoPrestacaoServico     orig3 = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-				dest3.Rps 			= new nfse_sollemex.tcInfRps();
-				nfse_sollemex.tcInfRps               dest_rps = dest3.Rps;
-				nfsetipos.tcInfRps                 orig_rps = orig3.Rps;
-				dest3.Competencia	= orig3.Competencia;
-				dest3.Servico		= new nfse_sollemex.tcDadosServico();
-				nfse_sollemex.tcDadosServico         dest_serv = dest3.Servico;
-				nfsetipos.tcDadosServico 		   orig_serv = orig3.Servico;
+				nfse_sollemex.tcInfDeclaracaoPrestacaoServico   dest_idps = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+				nfsetipos.tcInfDeclaracaoPrestacaoServico     orig_idps = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+				dest_idps.Rps 			= new nfse_sollemex.tcInfRps();
+				nfse_sollemex.tcInfRps               dest_rps = dest_idps.Rps;
+				nfsetipos.tcInfRps                 orig_rps = orig_idps.Rps;
+				dest_idps.Competencia	= orig_idps.Competencia;
+				dest_idps.Servico		= new nfse_sollemex.tcDadosServico();
+				nfse_sollemex.tcDadosServico         dest_serv = dest_idps.Servico;
+				nfsetipos.tcDadosServico 		   orig_serv = orig_idps.Servico;
 
 				dest_rps.Id					= orig_rps.Id;
 				dest_rps.IdentificacaoRps	= new nfse_sollemex.tcIdentificacaoRps();
@@ -631,11 +631,11 @@ namespace plugins
 				dest_rps.Status				= orig_rps.Status;
 				dest_rps.RpsSubstituido		= null;
 
-				dest3.RegimeEspecialTributacaoSpecified = orig3.RegimeEspecialTributacaoSpecified;
-				dest3.RegimeEspecialTributacao = orig3.RegimeEspecialTributacao;
+				dest_idps.RegimeEspecialTributacaoSpecified = orig_idps.RegimeEspecialTributacaoSpecified;
+				dest_idps.RegimeEspecialTributacao = orig_idps.RegimeEspecialTributacao;
 
-				dest3.OptanteSimplesNacional = orig3.OptanteSimplesNacional;
-				dest3.IncentivoFiscal		 = orig3.IncentivoFiscal;
+				dest_idps.OptanteSimplesNacional = orig_idps.OptanteSimplesNacional;
+				dest_idps.IncentivoFiscal		 = orig_idps.IncentivoFiscal;
 
 				dest_serv.Valores						= new nfse_sollemex.tcValoresDeclaracaoServico();
 				nfse_sollemex.tcValoresDeclaracaoServico   	 dest_valores = dest_serv.Valores;
@@ -701,18 +701,18 @@ namespace plugins
 
 				dest_serv.NumeroProcesso		= orig_serv.NumeroProcesso;
 
-				dest3.Prestador	= new nfse_sollemex.tcIdentificacaoPrestador();
-				dest3.Prestador.CpfCnpj	= new nfse_sollemex.tcCpfCnpj();
-				dest3.Prestador.CpfCnpj.ItemElementName = orig3.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
-				dest3.Prestador.CpfCnpj.Item				= orig3.Prestador.CpfCnpj.Item;
-				dest3.Prestador.InscricaoMunicipal			= orig3.Prestador.InscricaoMunicipal;
+				dest_idps.Prestador	= new nfse_sollemex.tcIdentificacaoPrestador();
+				dest_idps.Prestador.CpfCnpj	= new nfse_sollemex.tcCpfCnpj();
+				dest_idps.Prestador.CpfCnpj.ItemElementName = orig_idps.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_sollemex.ItemChoiceType.Cnpj : nfse_sollemex.ItemChoiceType.Cpf;
+				dest_idps.Prestador.CpfCnpj.Item				= orig_idps.Prestador.CpfCnpj.Item;
+				dest_idps.Prestador.InscricaoMunicipal			= orig_idps.Prestador.InscricaoMunicipal;
 
-				dest3.Tomador	= new nfse_sollemex.tcDadosTomador();
-				nfse_sollemex.tcDadosTomador   	 dest_tomador = dest3.Tomador;
+				dest_idps.Tomador	= new nfse_sollemex.tcDadosTomador();
+				nfse_sollemex.tcDadosTomador   	 dest_tomador = dest_idps.Tomador;
 				nfsetipos.tcDadosTomador 		 orig_tomador = new nfsetipos.tcDadosTomador();
 
-				if ( orig3 != null && orig3.Tomador != null )
-					orig_tomador	= orig3.Tomador;
+				if ( orig_idps != null && orig_idps.Tomador != null )
+					orig_tomador	= orig_idps.Tomador;
 
 				if ( orig_tomador.IdentificacaoTomador != null )
 				{
@@ -776,7 +776,7 @@ namespace plugins
 					dest_tomador.Contato.Telefone		= orig_tomador.Contato.Telefone;
 					dest_tomador.Contato.Email			= orig_tomador.Contato.Email;
 				}
-				dest3.Intermediario = null;
+				dest_idps.Intermediario = null;
 			}
 
 			return dest;
