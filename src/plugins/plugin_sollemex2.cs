@@ -173,7 +173,6 @@ namespace plugins
 
 			Stream myStream = new MemoryStream(512000);
 
-			// transforma a classe de envio em xml
 			XmlSerializer mySerializer = new XmlSerializer(typeof(nfse_sollemex.EnviarLoteRpsEnvio));
 
 			mySerializer.Serialize( myStream, orig);
@@ -288,11 +287,9 @@ namespace plugins
 						nfsetipos.tcCompNfse[] ListaNfse = new nfsetipos.tcCompNfse[1];
 						ListaNfse[0] = new nfsetipos.tcCompNfse();
 
-						nfse_sollemex.EnviarLoteRpsSincronoRespostaListaNfse orig1 = ( nfse_sollemex.EnviarLoteRpsSincronoRespostaListaNfse )orig.Item;
 						ListaNfse[0].Nfse = new nfsetipos.tcNfse();
 						ListaNfse[0].Nfse.versao = "2.00";
 						ListaNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-						nfsetipos.tcInfNfse dest1 = ListaNfse[0].Nfse.InfNfse;
 					}
 				}
 			}
@@ -873,7 +870,6 @@ namespace plugins
 
 			if ( MensagemRetorno != null && MensagemRetorno.Count > 0 )
 			{
-				string origem = MensagemRetorno[0].FirstChild.Value;
 				XmlNodeList resultado = xmlRetorno.GetElementsByTagName("MensagemRetorno","*");
 				Log.WriteLine("MensagemRetorno:"+resultado.Count+"|"+resultado[0].InnerText);
 				if ( resultado != null && resultado.Count > 0 )
